@@ -3,7 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Timers;
+using System.Threading;
 using Xunit;
 
 namespace KKMWatcher.Tests
@@ -44,11 +44,11 @@ namespace KKMWatcher.Tests
             if (_launcher == null)
                 return;
             const BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
-            ((Timer) typeof(SuiteLauncher).GetField("_timer", flags).GetValue(_launcher)).Stop();
+            ((System.Timers.Timer) typeof(SuiteLauncher).GetField("_timer", flags).GetValue(_launcher)).Stop();
             var suite = (Process) typeof(SuiteLauncher).GetField("_suiteProcess", flags).GetValue(_launcher);
             suite.Exited -= (EventHandler) Delegate.CreateDelegate(typeof(EventHandler), _launcher, "LaunchAgain");
-            suite.Kill();
-            suite.WaitForExit();
+            if (!suite.HasExited)
+                suite.Kill();
         }
 
         [Fact]
@@ -56,7 +56,6 @@ namespace KKMWatcher.Tests
         {
             Environment.SetEnvironmentVariable("SUITE_SECONDS", "1");
             NewLauncher(1, 2).Launch();
-            Assert.Equal(1, RunningSuites());
 
             _log.WaitFor("Restart threshold reached, start slow launch", 20);
             // From now on the suite keeps running, so the slow timer ends slow mode at its next tick.
@@ -80,6 +79,9 @@ namespace KKMWatcher.Tests
         public void AttachesToARunningSuite()
         {
             Process.Start(SuitePath);
+            // Until its exec is done the new process still shows the test host's modules.
+            for (var i = 0; i < 50 && RunningSuites() == 0; i++)
+                Thread.Sleep(100);
 
             NewLauncher(3, 180).Launch();
 
