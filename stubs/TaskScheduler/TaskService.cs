@@ -131,12 +131,10 @@ namespace Microsoft.Win32.TaskScheduler
         public ExecAction(string path, string arguments, string workingDirectory)
         {
             Path = path;
-            Arguments = arguments;
             WorkingDirectory = workingDirectory;
         }
 
         public string Path { get; private set; }
-        public string Arguments { get; private set; }
         public string WorkingDirectory { get; private set; }
     }
 
