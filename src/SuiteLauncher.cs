@@ -92,7 +92,9 @@ namespace KKMWatcher
                     if (_suiteProcess.ExitCode == ExitCodeWatcherRestart)
                     {
                         Log.Debug(TAG, "Got restart code from suite, restart");
+                        _instanceController.ReleaseMutex();
                         Application.Restart();
+                        Environment.Exit(0);
                     }
                     else if (_suiteProcess.ExitCode == ExitCodeNoRestart)
                     {
@@ -206,10 +208,10 @@ namespace KKMWatcher
                 Log.Debug(this, "Failed to kill Suite " + ex.Message);
             }
 
-            // Application.Restart starts a new instance; the mutex is released before exit so the
+            // Application.Restart starts a new instance; the mutex is released before it so the
             // new instance can take it.
-            Application.Restart();
             _instanceController.ReleaseMutex();
+            Application.Restart();
             Environment.Exit(0);
         }
 

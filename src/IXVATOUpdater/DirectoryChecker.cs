@@ -27,7 +27,7 @@ namespace KKMWatcher.IXVATOUpdater
             FileEntryChecker fileEntryChecker = new FileEntryChecker(_baseDirectory);
             incorrectFilesList = new List<string>();            
 
-            var filesAndDirs = new HashSet<string>();
+            var filesAndDirs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             foreach (var entry in signDb.FileEntries)
             {
@@ -54,7 +54,7 @@ namespace KKMWatcher.IXVATOUpdater
             WalkDirectoryTree(rootDirectory, fod =>
             {
                 var relativePath = fod.Substring(cutLen);
-                // Names are compared case sensitively, while the file system is not.
+                // Names are compared ignoring case, as the file system does.
                 if (!filesAndDirs.Contains(relativePath) && !IgnorePredicate(relativePath))
                     list.Add(relativePath);
             });           

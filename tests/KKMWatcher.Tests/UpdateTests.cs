@@ -8,6 +8,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Threading;
 using KKMWatcher.IXVATOUpdater;
+using KKMWatcher.IXVATOUpdater.FileActions;
 using Xunit;
 
 namespace KKMWatcher.Tests
@@ -128,6 +129,14 @@ namespace KKMWatcher.Tests
             Assert.Equal(Text("old"), File.ReadAllText(Path.Combine(_app, "suite.txt")));
             Assert.True(File.Exists(Path.Combine(_app, "update", "excess.txt")));
             Assert.Equal(0, _restarts);
+        }
+
+        [Fact]
+        public void AChangeFromAMissingSourceFolderKeepsTheOldFile()
+        {
+            Assert.False(new FileChanger(_app, Path.Combine(_app, "missing")).Change("suite.txt"));
+
+            Assert.Equal(Text("old"), File.ReadAllText(Path.Combine(_app, "suite.txt")));
         }
     }
 }

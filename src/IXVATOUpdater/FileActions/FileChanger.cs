@@ -44,6 +44,8 @@ namespace KKMWatcher.IXVATOUpdater.FileActions
                 catch (Exception e)
                 {
                     Log.Debug(this, "Can't change file " + absoluteSource + " " + absoluteDestination + " " + e.Message + " " + e.StackTrace);
+                    if (!File.Exists(absoluteDestination) && File.Exists(backup))
+                        File.Move(backup, absoluteDestination);
                     if (absoluteSource.EndsWith("ComExchangeProducer.dll"))
                     {
                         Log.Debug(this, "ComExchangeProducer.dll - return true for the update continuation");

@@ -55,7 +55,7 @@ namespace KKMWatcher.IXVATOUpdater.FileActions
             {
                 Log.Debug(this, "Filed to rename file " + absolutePath + " reason: " + e.Message);
             }
-            return !File.Exists(absolutePath) && File.Exists(backup);
+            return !(File.Exists(absolutePath) || Directory.Exists(absolutePath)) && (File.Exists(backup) || Directory.Exists(backup));
         }
 
 
