@@ -54,7 +54,7 @@ namespace KKMWatcher
             // exits with 709.
             if (!controller.AllowRun()) Environment.Exit(0);
                         
-            if (!new TerminalTypeController(config.TerminalType).AllowRun()) Environment.Exit(709);
+            if (!new TerminalTypeController(config.TerminalType).AllowRun()) Environment.Exit(SuiteLauncher.ExitCodeNoRestart);
             
             // Global handlers are installed only after the instance and terminal checks, so
             // earlier failures are not routed through them.

@@ -19,7 +19,7 @@ namespace KKMWatcher
         /// relaunching.
         /// </summary>
         const int ExitCodeWatcherRestart = 708;
-        const int ExitCodeNoRestart = 709;
+        internal const int ExitCodeNoRestart = 709;
 
         static string TAG = "SuiteLauncher";
 
