@@ -11,8 +11,7 @@ namespace KKMWatcher
         private Dictionary<string, Dictionary<string, string>>  _dict;
         
         public static IniFile FromFile(string file) {            
-            string data = File.ReadAllText(file);
-            return FromString(data);
+            return FromString(File.ReadAllText(file));
         }
 
         public static IniFile FromString(string iniString) { 

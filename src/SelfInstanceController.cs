@@ -44,12 +44,10 @@ namespace KKMWatcher
 
         public bool IsSystem()
         {
-            bool res;
             using (WindowsIdentity identity =  WindowsIdentity.GetCurrent())
             {
-                res = identity.IsSystem;
+                return identity.IsSystem;
             }
-            return res;
         }
     }
 

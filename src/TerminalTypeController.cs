@@ -65,8 +65,7 @@ namespace KKMWatcher
             if (!detectedByTerminalServerSession)
             {
                 // A nonzero value means the process runs in a remote session.
-                var simVal = GetSystemMetrics(SystemMetric.SmRemotesession);
-                detectedByTerminalServerSession = simVal != 0;
+                detectedByTerminalServerSession = GetSystemMetrics(SystemMetric.SmRemotesession) != 0;
                 Log.Debug(TAG, "Detect by SystemMetrics: " + detectedByTerminalServerSession);
             }
             return detectedByTerminalServerSession;
