@@ -13,9 +13,9 @@ namespace KKMWatcher
             var config = new LoggingConfiguration();
             var debugTarget = new DebuggerTarget();            
             config.AddTarget("debug", debugTarget);            
-            var rule3 = new LoggingRule("*", LogLevel.Debug, debugTarget);
+            var debugRule = new LoggingRule("*", LogLevel.Debug, debugTarget);
 
-            config.LoggingRules.Add(rule3);
+            config.LoggingRules.Add(debugRule);
                         
             LogManager.Configuration = config;  
         }
@@ -44,11 +44,11 @@ namespace KKMWatcher
             fileTarget.MaxArchiveFiles = 7;            
                         
             // Define rules
-            var rule1 = new LoggingRule("*", LogLevel.Debug, consoleTarget);
-            config.LoggingRules.Add(rule1);
+            var consoleRule = new LoggingRule("*", LogLevel.Debug, consoleTarget);
+            config.LoggingRules.Add(consoleRule);
 
-            var rule2 = new LoggingRule("*", LogLevel.Debug, fileTarget);
-            config.LoggingRules.Add(rule2);
+            var fileRule = new LoggingRule("*", LogLevel.Debug, fileTarget);
+            config.LoggingRules.Add(fileRule);
 
             LogManager.Configuration = config;            
         }
