@@ -57,7 +57,7 @@ namespace KKMWatcher
             var kvpWithSections = m.Select(m1 => new {
                 Section = m1.Groups["Section"].Value,
                 kvps = m1.Groups["Key"].Captures.Cast<Capture>().Select((a, i) => new CpKey(a.Value, i)).Join(
-		                   m1.Groups["Value"].Captures.Cast<Capture>().Select((b, i) => new CpValue(b.Value, i)), cpKey => cpKey.i, cpValue => cpValue.i,
+		                   m1.Groups["Value"].Captures.Cast<Capture>().Select((b, i) => new CpValue(b.Value, i)), cpKey => cpKey.Index, cpValue => cpValue.Index,
                            (cpKey, cpValue) => new KeyValuePair<string ,string>(cpKey.Value, cpValue.Value)).ToDictionary(kvp => kvp.Key.ToUpper().Trim(), kvp => kvp.Value.Trim())
                 });
             // Section names are upper-cased and trimmed; a repeated section name throws
@@ -68,23 +68,23 @@ namespace KKMWatcher
         private struct CpKey
         {
             public readonly string Value;
-            public readonly int    i;
+            public readonly int    Index;
 
-            public CpKey(string value, int integers)
+            public CpKey(string value, int index)
             {
                 Value = value;
-                i = integers;
+                Index = index;
             }
         }
 
         private struct CpValue { 
             public readonly string Value;
-            public readonly int   i;
+            public readonly int   Index;
 
-            public CpValue(string value, int integers)
+            public CpValue(string value, int index)
             {
                 Value = value;
-                i = integers;
+                Index = index;
             }
         }
     }
