@@ -3,7 +3,7 @@ namespace KKMWatcher
     public class Config
     {
         public string TerminalType     { get; private set; }
-        public bool   AutoShceduler    { get; private set; } 
+        public bool   AutoScheduler    { get; private set; } 
         public int    PosId            { get; private set; }
 
         public string ProxyUrl       { get; private set; }
@@ -15,10 +15,10 @@ namespace KKMWatcher
         {            
             TerminalType = iFile.GetValueOrDefault("KKM", "TERMINAL_TYPE", "");
 
-            string autoSceduler = iFile.GetValueOrDefault("KKM", "AUTOSCHEDULER", "");
+            string autoScheduler = iFile.GetValueOrDefault("KKM", "AUTOSCHEDULER", "");
             // An absent or empty AUTOSCHEDULER counts as enabled; any value other than exactly
             // lowercase "true" disables it.
-            AutoShceduler = string.IsNullOrEmpty(autoSceduler) || "true".Equals(autoSceduler);
+            AutoScheduler = string.IsNullOrEmpty(autoScheduler) || "true".Equals(autoScheduler);
 
             // A missing or unparsable POSID leaves posId at 0, which callers treat as "not read".
             int posId; int.TryParse( iFile.GetValueOrDefault("PROFILE", "POSID", "0"), out posId);            

@@ -29,18 +29,18 @@ namespace KKMWatcher
         private static void UnhandledException(object sender, UnhandledExceptionEventArgs e)
         {            
             var ex = (Exception) e.ExceptionObject;            
-            Log.UnhandledExcepton("ErrorReporter", "UnhandledException", ex);
+            Log.UnhandledException("ErrorReporter", "UnhandledException", ex);
             Environment.Exit(0);
         }
 
         private static void TaskSchedulerUnobservedTaskException(object sender, UnobservedTaskExceptionEventArgs e)
         {                        
-            Log.UnhandledExcepton("ErrorReporter", "TaskSchedulerUnobservedTaskException", e.Exception);
+            Log.UnhandledException("ErrorReporter", "TaskSchedulerUnobservedTaskException", e.Exception);
             Environment.Exit(0);
         }
 
         private static void ApplicationOnThreadException(object sender, ThreadExceptionEventArgs e) {            
-            Log.UnhandledExcepton("ErrorReporter", "ApplicationOnThreadException", e.Exception);
+            Log.UnhandledException("ErrorReporter", "ApplicationOnThreadException", e.Exception);
             Environment.Exit(0);
         }
     }

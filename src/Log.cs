@@ -67,7 +67,7 @@ namespace KKMWatcher
             LogManager.GetLogger(claz).Debug(ex, message);
         }
 
-        public static void UnhandledExcepton(string name, string message, Exception ex) {
+        public static void UnhandledException(string name, string message, Exception ex) {
             // Logged twice: once with the message, once with the stack trace as the message text.
             LogManager.GetLogger(name).Fatal(ex, message + ": " + ex.Message);
             LogManager.GetLogger(name).Fatal(ex, ex.StackTrace);

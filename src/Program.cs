@@ -60,7 +60,7 @@ namespace KKMWatcher
             // earlier failures are not routed through them.
             ErrorHandler.Init();            
 
-            TaskChecker task = new TaskChecker(DetachFile, config.AutoShceduler, RestartTaskInterval);
+            TaskChecker task = new TaskChecker(DetachFile, config.AutoScheduler, RestartTaskInterval);
             
             // Under the SYSTEM account only the restart task is detached; the suite is never
             // launched.

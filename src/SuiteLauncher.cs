@@ -104,7 +104,7 @@ namespace KKMWatcher
                 }
                 
                 // A false result means the slow timer was just started and will do the relaunch.
-                if (CheckTreshold())
+                if (CheckThreshold())
                     Launch();
             } else
             {
@@ -158,12 +158,12 @@ namespace KKMWatcher
         /// interval 60, the fourth exit within 60 seconds of the previous one switches to slow
         /// mode; a gap of 60 seconds or more resets the count.
         /// </summary>
-        private bool CheckTreshold()
+        private bool CheckThreshold()
         {
-            var sinseLastRestart = GetUnixTime() - _lastRestartTimestamp;
+            var sinceLastRestart = GetUnixTime() - _lastRestartTimestamp;
             _lastRestartTimestamp  = GetUnixTime();
 
-            if (sinseLastRestart < _maxRestartInterval)
+            if (sinceLastRestart < _maxRestartInterval)
             {
                 if (_currentRestarts < _maxRestart)
                 {

@@ -22,7 +22,7 @@ namespace KKMWatcher
         /// The old restart task name is removed and replaced by the new one.
         /// </summary>
         private readonly string _restartOldTaskName = "BelrovelTask";
-        private readonly string _restratNewTaskName = "MirilorTask";
+        private readonly string _restartNewTaskName = "MirilorTask";
         private readonly string _updateTaskName = "MirilorUpdateTask";
 
         public TaskChecker(string detachFile, bool autoscheduler, int restartTaskInterval)
@@ -51,7 +51,7 @@ namespace KKMWatcher
                         
                         // An existing task is kept as is, so changed interval settings reach it
                         // only after it is deleted.
-                        var existTask = _ts.FindTask(_restratNewTaskName, false);
+                        var existTask = _ts.FindTask(_restartNewTaskName, false);
                         if (existTask != null)
                         {
                             Log.Debug(this, "Restart Task exists, skip create");
@@ -99,7 +99,7 @@ namespace KKMWatcher
                         // a manual start.
                         td.Actions.Add(new ExecAction(exePath, null, Path.GetDirectoryName(exePath)));
 
-                        _ts.RootFolder.RegisterTaskDefinition(_restratNewTaskName, td);
+                        _ts.RootFolder.RegisterTaskDefinition(_restartNewTaskName, td);
                         Log.Debug(TAG, "Restart Task registered, multiple instances: " + multipleInstancesSupported);
                     }
                 }
@@ -121,7 +121,7 @@ namespace KKMWatcher
         public TaskChecker DetachRestartTask()
         {
             DetachTask(_restartOldTaskName);
-            DetachTask(_restratNewTaskName);
+            DetachTask(_restartNewTaskName);
             return this;
         }
 

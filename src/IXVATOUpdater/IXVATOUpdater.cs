@@ -6,7 +6,7 @@ namespace KKMWatcher.IXVATOUpdater
 {
     public class IXVATOUpdater
     {
-        private const string UpdateDirPrifex = "update";
+        private const string UpdateDirPrefix = "update";
         private const string DbFileName = "dbxml.xml";
 
         private readonly Action _restartAction;
@@ -26,10 +26,10 @@ namespace KKMWatcher.IXVATOUpdater
 
             var deserializer = new FcivDeserializer
             {
-                CutOffPrefix = @".\" + UpdateDirPrifex + @"\"
+                CutOffPrefix = @".\" + UpdateDirPrefix + @"\"
             };
-            _referenceTree = new ReferenceTree(Path.Combine(baseDirectory, UpdateDirPrifex), urlBuilder, deserializer, DbFileName);
-            _workingTree = new WorkingTree(baseDirectory, Path.Combine(baseDirectory, UpdateDirPrifex));
+            _referenceTree = new ReferenceTree(Path.Combine(baseDirectory, UpdateDirPrefix), urlBuilder, deserializer, DbFileName);
+            _workingTree = new WorkingTree(baseDirectory, Path.Combine(baseDirectory, UpdateDirPrefix));
         }
 
         public void EnsureUpToDate()

@@ -56,18 +56,18 @@ namespace KKMWatcher.IXVATOUpdater
             return true;
         }
 
-        private bool IsProtected(string relateivePath)
+        private bool IsProtected(string relativePath)
         {
-            if (string.IsNullOrEmpty(relateivePath))
+            if (string.IsNullOrEmpty(relativePath))
                 return false;
-            relateivePath = relateivePath.TrimStart('.', '\\');
-            if (relateivePath.StartsWith("data", true, CultureInfo.CurrentCulture))
+            relativePath = relativePath.TrimStart('.', '\\');
+            if (relativePath.StartsWith("data", true, CultureInfo.CurrentCulture))
                 return true;
-            if (relateivePath.StartsWith("update", true, CultureInfo.CurrentCulture))
+            if (relativePath.StartsWith("update", true, CultureInfo.CurrentCulture))
                 return true;
-            if (relateivePath.StartsWith("Exchange", true, CultureInfo.CurrentCulture))
+            if (relativePath.StartsWith("Exchange", true, CultureInfo.CurrentCulture))
                 return true;
-            if (relateivePath.Equals("uninstall.exe"))
+            if (relativePath.Equals("uninstall.exe"))
                 return true;
             return false;
         }

@@ -27,10 +27,10 @@ namespace KKMWatcher.Tests
         [Fact]
         public void ConfigReadsAutoschedulerPosIdAndProxy()
         {
-            Assert.True(ConfigOf("[KKM]\nTERMINAL_TYPE=RDP\n").AutoShceduler);
-            Assert.True(ConfigOf("[KKM]\nAUTOSCHEDULER=\n").AutoShceduler);
-            Assert.True(ConfigOf("[KKM]\nAUTOSCHEDULER=true\n").AutoShceduler);
-            Assert.False(ConfigOf("[KKM]\nAUTOSCHEDULER=TRUE\n").AutoShceduler);
+            Assert.True(ConfigOf("[KKM]\nTERMINAL_TYPE=RDP\n").AutoScheduler);
+            Assert.True(ConfigOf("[KKM]\nAUTOSCHEDULER=\n").AutoScheduler);
+            Assert.True(ConfigOf("[KKM]\nAUTOSCHEDULER=true\n").AutoScheduler);
+            Assert.False(ConfigOf("[KKM]\nAUTOSCHEDULER=TRUE\n").AutoScheduler);
 
             Assert.Equal(0, ConfigOf("[KKM]\nAUTOSCHEDULER=true\n").PosId);
             Assert.Equal(0, ConfigOf("[PROFILE]\nPOSID=abc\n").PosId);
